@@ -35,11 +35,11 @@ public class JobTests : Driver
     [Fact]
     public void DraggingOneAtomOverAnotherOffersABondThatTheMenuAdds()
     {
-        Import(new[] { "O -2 0", "H 2 0" });
+        Import(new[] { "O -2 0", "N 2 0" });
         Drag(At(2, 0), At(-1.9f, 0));
-        Assert.Contains("panel new bond: orders 1\n", Show());
-        Run("press new 1");
-        Assert.Contains("bonds: 1\n  1-0 order 1\n", Show());
+        Assert.Contains("panel new bond: orders 1 2\n", Show());
+        Run("press new 2");
+        Assert.Contains("bonds: 1\n  1-0 order 2\n", Show());
         Assert.DoesNotContain("panel", Show());
     }
 
@@ -138,8 +138,8 @@ public class JobTests : Driver
     {
         Import(new[] { "N 0 0" });
         Assert.Contains("lines drawn: 0 bond, 3 guide", Show());
-        Import(new[] { "N 0 0", "H 1.12 0" }, "0 1 1");
-        Assert.Contains("lines drawn: 1 bond, 2 guide", Show());
+        Import(new[] { "O 0 0", "H 1.1 0" }, "0 1 1");
+        Assert.Contains("lines drawn: 1 bond, 1 guide", Show());
     }
 
     [Fact]
@@ -201,12 +201,15 @@ public class JobTests : Driver
     {
         Import(new[] { "O 0 0" });
         Run("call SaveMolecule older", "call SaveMolecule newer");
-        File.SetLastWriteTime(Path.Combine(folder, "MolData", "older.json"), System.DateTime.Now.AddMinutes(-1));
-        Run("call OpenLoadPanel");
-        Assert.Contains("panel load: newer, older\n", Show());
+        File.SetLastWriteTime(Path.Combine(folder, "MolData", "older.json"), System.DateTime.Now.AddMinutes(-2));
+        File.SetLastWriteTime(Path.Combine(folder, "MolData", "newer.json"), System.DateTime.Now.AddMinutes(-1));
         Run("call ToggleLoadPanel");
+        Assert.Contains("panel load: newer, older\n", Show());
+        Run("call ToggleLoadPanel", "call SaveMolecule newest");
         Assert.DoesNotContain("panel load", Show());
-        Run("call ToggleLoadPanel", "call CloseLoadPanel");
+        Run("call OpenLoadPanel");
+        Assert.Contains("panel load: newest, newer, older\n", Show());
+        Run("call CloseLoadPanel");
         Assert.DoesNotContain("panel load", Show());
         Run("call OpenLoadPanel", "call ExecuteClearAll", "press file older", "frames 1");
         string shown = Show();
