@@ -48,6 +48,9 @@ public abstract class Driver : IDisposable
     // The pixel of an atom's label, as `show` prints it.
     protected string Pixel(int atom) => Regex.Match(Show(), $@"^  {atom} .* at pixel \((.*?)\)", RegexOptions.Multiline).Groups[1].Value;
 
+    // Model x, y to pixels at the start's view: 0.6 model scale, 216 pixels a world unit.
+    protected static Vector2 At(float x, float y) => new Vector2(960f + x * 129.6f, 540f + y * 129.6f);
+
     protected static string Mouse(Vector2 at) => FormattableString.Invariant($"mouse {at.x} {at.y}");
 
     protected void Click(Vector2 at) => Run(Mouse(at), "down", "frames 1", "up", "frames 1");

@@ -6,9 +6,6 @@ using Xunit;
 
 public class JobTests : Driver
 {
-    // Model x, y to pixels at the start's view: 0.6 model scale, 216 pixels a world unit.
-    static Vector2 At(float x, float y) => new Vector2(960f + x * 129.6f, 540f + y * 129.6f);
-
     [Fact]
     public void StartRegistersTheTenElementsAndShowsTheOrbitalMaterial()
     {

@@ -6,8 +6,6 @@ using Xunit;
 
 public class RuleTests : Driver
 {
-    static Vector2 At(float x, float y) => new Vector2(960f + x * 129.6f, 540f + y * 129.6f);
-
     [Theory]
     [InlineData(2, 0.85f)]
     [InlineData(3, 0.75f)]
