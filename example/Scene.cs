@@ -177,7 +177,7 @@ public class Scene
             return;
         }
         object[] args = method.GetParameters().Select(p => Convert.ChangeType(argument, p.ParameterType, CultureInfo.InvariantCulture)).ToArray();
-        Send(name, args);
+        Run(() => method.Invoke(manager, args));
     }
 
     Slider Slider(string name)
