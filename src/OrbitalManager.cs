@@ -1507,7 +1507,11 @@ public class OrbitalManager : MonoBehaviour
         // gives 480x270.
         if (_lowResRT == null || _lowResRT.width != width || _lowResRT.height != height)
         {
-            if (_lowResRT != null) _lowResRT.Release();
+            if (_lowResRT != null)
+            {
+                _lowResRT.Release();
+                if (Application.isPlaying) Destroy(_lowResRT); else DestroyImmediate(_lowResRT);
+            }
             _lowResRT = new RenderTexture(width, height, 16, RenderTextureFormat.ARGBHalf, RenderTextureReadWrite.Linear);
             _lowResRT.filterMode = FilterMode.Bilinear; // v0.16.24: Point to Bilinear (FFXIV-style smoothness)
             _lowResRT.Create();
@@ -1551,6 +1555,7 @@ public class OrbitalManager : MonoBehaviour
             if (_lowResRT != null)
             {
                 _lowResRT.Release();
+                if (Application.isPlaying) Destroy(_lowResRT); else DestroyImmediate(_lowResRT);
                 _lowResRT = null;
             }
         }
@@ -1618,7 +1623,8 @@ public class OrbitalManager : MonoBehaviour
 
     public void SaveMolecule(string fileName)
     {
-        if (string.IsNullOrEmpty(fileName)) return;
+        // A name with folder parts or characters that no file name may hold is not saved.
+        if (string.IsNullOrEmpty(fileName) || fileName.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) return;
         // Copies the lists so later edits do not change the container before it is written.
         MoleculeContainer container = new MoleculeContainer { savedAtoms = new List<AtomData>(atoms), savedBonds = new List<BondData>(bonds) };
         string json = JsonUtility.ToJson(container, true);
@@ -1632,6 +1638,8 @@ public class OrbitalManager : MonoBehaviour
 
     public void LoadMolecule(string fileName)
     {
+        // Only files in the save folder are read.
+        if (fileName.IndexOfAny(System.IO.Path.GetInvalidFileNameChars()) >= 0) return;
         string path = System.IO.Path.Combine(SaveDirectoryPath, fileName + ".json");
         // A missing file does nothing and keeps the current name.
         if (!System.IO.File.Exists(path)) return;

@@ -9,7 +9,15 @@ namespace UnityEngine
 {
     public class Object
     {
+        bool _destroyed;
+
         public string name { get; set; }
+
+        // A destroyed object compares equal to null, as in the engine.
+        public static bool operator ==(Object a, Object b) => ReferenceEquals(a, b) || (a is null ? b._destroyed : b is null && a._destroyed);
+        public static bool operator !=(Object a, Object b) => !(a == b);
+        public override bool Equals(object other) => base.Equals(other);
+        public override int GetHashCode() => base.GetHashCode();
 
         // A deep copy under parent, named with "(Clone)", keeping the original's local transform.
         public static T Instantiate<T>(T original, Transform parent) where T : Object
@@ -21,6 +29,7 @@ namespace UnityEngine
         // A GameObject leaves its parent, a component leaves its GameObject.
         public static void Destroy(Object obj)
         {
+            obj._destroyed = true;
             if (obj is GameObject go) go.transform.SetParent(null);
             else if (obj is Component c) c.gameObject.components.Remove(c);
         }

@@ -176,7 +176,8 @@ public class JobTests : Driver
         Assert.Contains("file name: water", shown);
         Run("frames 20");
         Assert.DoesNotContain("status", Show());
-        Run("type ice", "call SaveMoleculeFromUI", "call SaveMolecule", "call SaveMoleculeFromUI");
+        Assert.Equal("", Run("type ice", "call SaveMoleculeFromUI", "call SaveMolecule", "call SaveMoleculeFromUI", "call SaveMolecule ../out", "type sub/dir", "call SaveMoleculeFromUI"));
+        Assert.False(File.Exists(Path.Combine(folder, "out.json")));
         Assert.Equal(new[] { "ice.json", "water.json" }, Directory.GetFiles(Path.Combine(folder, "MolData")).Select(Path.GetFileName).OrderBy(f => f));
         Assert.Equal("", Manager.saveFileNameInput.text);
     }
@@ -191,6 +192,9 @@ public class JobTests : Driver
         string shown = Show();
         Assert.Contains("atoms: 1\n  0 O", shown);
         Assert.Contains("file name: one", shown);
+        File.Copy(Path.Combine(folder, "MolData", "one.json"), Path.Combine(folder, "outside.json"));
+        Run("call ExecuteClearAll", "call LoadMolecule ../outside", "frames 1");
+        Assert.Contains("atoms: 0\n", Show());
     }
 
     [Fact]
@@ -250,5 +254,9 @@ public class JobTests : Driver
         Assert.Contains("render: OrbitalMaterial, _AtomCount 1, _SelectedAtomIdx -1, _IsSolidMode 1, _Multiplier 100, _Alpha 2, _StepCount 50", Show());
         Run(Mouse(At(0, 0)), "down", "frames 20");
         Assert.Contains("render: LowResMaterial 960x540, _AtomCount 1, _SelectedAtomIdx -1, _IsSolidMode 1, _Multiplier 100, _Alpha 2, _StepCount 50", Show());
+        var texture = (RenderTexture)Manager.lowResMaterial.mainTexture;
+        Run("slider resolution 0.25", "frames 1");
+        Assert.True(texture == null);
+        Assert.Contains("render: LowResMaterial 480x270,", Show());
     }
 }

@@ -90,7 +90,7 @@ public class RuleTests : Driver
     }
 
     [Fact]
-    public void TheLowResTextureIsReleasedWhenTheViewComesToRest()
+    public void TheLowResTextureIsReleasedAndDestroyedWhenTheViewComesToRest()
     {
         Import(new[] { "O 0 0" });
         Run("call SetRotateUp true", "frames 5", "call SetRotateUp false", "frames 1");
@@ -98,6 +98,7 @@ public class RuleTests : Driver
         Assert.True(texture.IsCreated());
         Run("frames 30");
         Assert.False(texture.IsCreated());
+        Assert.True(texture == null);
         Assert.Contains("render: OrbitalMaterial,", Show());
     }
 
