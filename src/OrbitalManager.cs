@@ -623,7 +623,7 @@ public class OrbitalManager : MonoBehaviour
         // Total march length is kept at 20 units, so step count changes quality, not reach, e.g.
         // 200 steps gives 0.1 each.
         float stableStepSize = 20.0f / Mathf.Max(stepCount, 1);
-        mat.SetFloat("_StepCount", (float)stepCount);
+        mat.SetFloat("_StepCount", stepCount);
         mat.SetFloat("_StepSize", stableStepSize);
         // v0.17.15: The shader must calculate the offset from the model center (0,0,0), 
         // NOT from the camera world position. This aligns the ray origin perfectly with the wireframe model.
@@ -637,7 +637,7 @@ public class OrbitalManager : MonoBehaviour
         mat.SetFloat("_Sharpness", sharpness);
         mat.SetFloat("_Alpha", alpha);
         mat.SetInt("_IsSolidMode", isSolidMode ? 1 : 0);
-        mat.SetFloat("_SelectedAtomIdx", (float)_selectedAtomIndex);
+        mat.SetFloat("_SelectedAtomIdx", _selectedAtomIndex);
 
         // v0.17.2: Headlight Configuration (Screen-Relative)
         // Light direction is fixed relative to the screen and converted into model space.
@@ -870,8 +870,7 @@ public class OrbitalManager : MonoBehaviour
                     AtomData atomA = atoms[i];
                     ElementData dataA = elements[atomA.elementIndex];
                     int bondsA = GetCurrentBondCount(i);
-                    int posBondsA = dataA.maxBonds;
-                    int extraH = Mathf.Max(0, bondsA - posBondsA);
+                    int extraH = Mathf.Max(0, bondsA - dataA.maxBonds);
                     // Hypervalent atoms: every two bonds beyond maxBonds consume one lone pair,
                     // e.g. S at 8 bonds vs maxBonds 6 gives extraH 2 and missing (2+1)/2 = 1.
                     int missingBondsA = (extraH + 1) / 2;
@@ -1471,8 +1470,7 @@ public class OrbitalManager : MonoBehaviour
             int atomA = (_draggingIndex != -1) ? _draggingIndex : _lastDraggedIndex;
             if (atomA != -1)
             {
-                BondData newB = new BondData(atomA, _potentialPartnerIndex, o);
-                bonds.Add(newB);
+                bonds.Add(new BondData(atomA, _potentialPartnerIndex, o));
             }
         }
         HideBondUI();
@@ -1570,7 +1568,7 @@ public class OrbitalManager : MonoBehaviour
         Material mat = orbitalMaterial;
         
         float stableStepSize = 20.0f / Mathf.Max(stepCount, 1);
-        mat.SetFloat("_StepCount", (float)stepCount);
+        mat.SetFloat("_StepCount", stepCount);
         mat.SetFloat("_StepSize", stableStepSize);
 
         // Shader side optimization: use shared variables
@@ -1584,7 +1582,7 @@ public class OrbitalManager : MonoBehaviour
         mat.SetFloat("_Sharpness", sharpness);
         mat.SetFloat("_Alpha", alpha);
         mat.SetInt("_IsSolidMode", isSolidMode ? 1 : 0);
-        mat.SetFloat("_SelectedAtomIdx", (float)_selectedAtomIndex);
+        mat.SetFloat("_SelectedAtomIdx", _selectedAtomIndex);
 
         Vector3 observerDir = new Vector3(1, 1, -1).normalized; 
         Vector3 lightDirLocal = _modelMatrix.inverse.MultiplyVector(observerDir).normalized;
