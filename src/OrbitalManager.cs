@@ -646,7 +646,7 @@ public class OrbitalManager : MonoBehaviour
         mat.SetVector("_LightDir", lightDirLocal);
 
         // The shader arrays hold 64 entries; atoms past 64 are not sent to the shader.
-        int count = Mathf.Min(atoms.Count, 64);
+        int count = Mathf.Min(atoms.Count, _atomPosArray.Length);
         for (int i = 0; i < count; i++)
         {
             // w carries the covalent radius so position and size travel in one vector.
@@ -1588,7 +1588,7 @@ public class OrbitalManager : MonoBehaviour
         Vector3 lightDirLocal = _modelMatrix.inverse.MultiplyVector(observerDir).normalized;
         mat.SetVector("_LightDir", lightDirLocal);
         
-        int count = Mathf.Min(atoms.Count, 64);
+        int count = Mathf.Min(atoms.Count, _atomPosArray.Length);
         for (int i = 0; i < count; i++)
         {
             _atomPosArray[i] = new Vector4(atoms[i].position.x, atoms[i].position.y, atoms[i].position.z, elements[atoms[i].elementIndex].covalentRadius);
