@@ -341,7 +341,7 @@ public class OrbitalManager : MonoBehaviour
         Vector2 mousePos = Input.mousePosition;
         // Pixels per world unit for the orthographic camera, e.g. 1080 / (2 * 2.5) = 216, used to
         // turn covalent radii into screen hit radii.
-        float screenScaleProxy = Screen.height / (2.0f * _cam.orthographicSize);
+        float pixelsPerUnit = Screen.height / (2.0f * _cam.orthographicSize);
 
         // --- マウス押下：ドラッグ開始判定 ---
         if (Input.GetMouseButtonDown(0))
@@ -369,7 +369,7 @@ public class OrbitalManager : MonoBehaviour
 
                 float d = Vector2.Distance(mousePos, screenPos);
                 // Drag pick radius is 80% of the drawn radius; selection later uses 50%.
-                float hitR = elements[atoms[i].elementIndex].covalentRadius * _modelScale * 0.8f * screenScaleProxy;
+                float hitR = elements[atoms[i].elementIndex].covalentRadius * _modelScale * 0.8f * pixelsPerUnit;
                 if (d < hitR && d < minDist)
                 {
                     minDist = d;
@@ -437,7 +437,7 @@ public class OrbitalManager : MonoBehaviour
 
         // Each click clears the previous selection and any open dialog before choosing again.
         ClearSelection(); // v0.14.10: 他の選択をクリア
-        float screenScaleProxy = Screen.height / (2.0f * _cam.orthographicSize);
+        float pixelsPerUnit = Screen.height / (2.0f * _cam.orthographicSize);
 
         // 原子の選択判定
         int nearestAtomIdx = -1;
@@ -451,7 +451,7 @@ public class OrbitalManager : MonoBehaviour
 
             float distance = Vector2.Distance(mousePos, screenPos);
             // Selection radius is half the scaled covalent radius, smaller than the drag radius.
-            float selectionRadius = elements[atoms[i].elementIndex].covalentRadius * _modelScale * 0.5f * screenScaleProxy;
+            float selectionRadius = elements[atoms[i].elementIndex].covalentRadius * _modelScale * 0.5f * pixelsPerUnit;
 
             if (distance < selectionRadius && distance < minDistanceAtom)
             {
@@ -467,7 +467,7 @@ public class OrbitalManager : MonoBehaviour
         if (nearestAtomIdx == -1)
         {
             // Tolerance around a bond line in pixels, proportional to the model scale.
-            float pixelThreshold = 0.06f * _modelScale * 4.0f * screenScaleProxy;
+            float pixelThreshold = 0.06f * _modelScale * 4.0f * pixelsPerUnit;
             nearestBondIdx = GetBondAtMouse(mousePos, pixelThreshold);
         }
 
@@ -749,10 +749,10 @@ public class OrbitalManager : MonoBehaviour
         if (bondEditText != null) bondEditText.text = $"{nameA}-{nameB} 結合の編集";
 
         // 選択中の結合を除いた空き結合手を計算
-        int curWA = GetCurrentBondCount(b.atomAIndex) - b.bondOrder;
-        int curWB = GetCurrentBondCount(b.atomBIndex) - b.bondOrder;
-        int freeA = elements[atoms[b.atomAIndex].elementIndex].maxBonds - curWA;
-        int freeB = elements[atoms[b.atomBIndex].elementIndex].maxBonds - curWB;
+        int otherBondsA = GetCurrentBondCount(b.atomAIndex) - b.bondOrder;
+        int otherBondsB = GetCurrentBondCount(b.atomBIndex) - b.bondOrder;
+        int freeA = elements[atoms[b.atomAIndex].elementIndex].maxBonds - otherBondsA;
+        int freeB = elements[atoms[b.atomBIndex].elementIndex].maxBonds - otherBondsB;
         // Highest offered order is 3 and never more than either atom's free hands, e.g. O with one
         // other single bond allows up to order 1.
         int maxPossibleOrder = Mathf.Min(3, Mathf.Min(freeA, freeB));
@@ -838,7 +838,7 @@ public class OrbitalManager : MonoBehaviour
         }
     }
 
-    void ApplyEquilibrium(float deltaTimeToSend)
+    void ApplyEquilibrium(float timeStep)
     {
         bool isButtonRotating = _isRotatingLeft || _isRotatingRight || _isRotatingUp || _isRotatingDown;
         // Physics runs only when relaxing is requested, at least two atoms exist, and nothing is
@@ -850,7 +850,7 @@ public class OrbitalManager : MonoBehaviour
         int subSteps = _isVibrating ? 1 : 4;
         // Step capped at 0.05 s before splitting, e.g. a 1/30 s tick with 4 sub-steps gives about
         // 0.0083 s each.
-        float subDT = Mathf.Min(deltaTimeToSend, 0.05f) / subSteps;
+        float subDT = Mathf.Min(timeStep, 0.05f) / subSteps;
 
         for (int subStep = 0; subStep < subSteps; subStep++)
         {
@@ -858,29 +858,29 @@ public class OrbitalManager : MonoBehaviour
             // may have changed.
             Vector3[] forces = new Vector3[atoms.Count];
             List<int>[] connected = new List<int>[atoms.Count];
-            int bondCount = 0;
+            int bondedAtomCount = 0;
 
             for (int i = 0; i < atoms.Count; i++)
             {
                 connected[i] = GetConnectedAtomIndices(i);
-                if (connected[i].Count > 0) bondCount++;
+                if (connected[i].Count > 0) bondedAtomCount++;
 
                 if (connected[i].Count > 0)
                 {
                     AtomData atomA = atoms[i];
                     ElementData dataA = elements[atomA.elementIndex];
                     int bondsA = GetCurrentBondCount(i);
-                    int extraH = Mathf.Max(0, bondsA - dataA.maxBonds);
+                    int extraBondsA = Mathf.Max(0, bondsA - dataA.maxBonds);
                     // Hypervalent atoms: every two bonds beyond maxBonds consume one lone pair,
-                    // e.g. S at 8 bonds vs maxBonds 6 gives extraH 2 and missing (2+1)/2 = 1.
-                    int missingBondsA = (extraH + 1) / 2;
+                    // e.g. S at 8 bonds vs maxBonds 6 has 2 extra, using (2+1)/2 = 1 lone pair.
+                    int usedLonePairsA = (extraBondsA + 1) / 2;
                     // Remaining lone pairs still occupy a direction, so they count toward the
                     // geometry; this never goes below zero.
-                    int mobileLonePairsA = Mathf.Max(0, dataA.lonePairs - missingBondsA);
+                    int mobileLonePairsA = Mathf.Max(0, dataA.lonePairs - usedLonePairsA);
                     // Steric number used to pick the ideal angle: neighbours plus lone pairs that
                     // still occupy space, e.g. O in water gives 2 + 2 = 4 and a tetrahedral
                     // target.
-                    int totalRealBondsA = connected[i].Count + mobileLonePairsA;
+                    int stericNumberA = connected[i].Count + mobileLonePairsA;
 
                     foreach (int nIdx in connected[i])
                     {
@@ -911,7 +911,7 @@ public class OrbitalManager : MonoBehaviour
                     {
                         // Five or more electron domains get a softer angle spring so the crowded
                         // trigonal-bipyramidal and octahedral shapes settle without oscillating.
-                        float rigidity = (totalRealBondsA >= 5) ? 40f : 80f;
+                        float rigidity = (stericNumberA >= 5) ? 40f : 80f;
                         for (int n1 = 0; n1 < connected[i].Count; n1++)
                         {
                             for (int n2 = n1 + 1; n2 < connected[i].Count; n2++)
@@ -926,10 +926,10 @@ public class OrbitalManager : MonoBehaviour
                                 float idealAngle;
                                 // Ideal angles in radians: 2 domains linear (180 degrees), 3
                                 // trigonal (120 degrees), 4 tetrahedral (about 109.47 degrees).
-                                if (totalRealBondsA == 2) idealAngle = Mathf.PI;
-                                else if (totalRealBondsA == 3) idealAngle = 2.0943952f;
-                                else if (totalRealBondsA == 4) idealAngle = 1.9111356f;
-                                else if (totalRealBondsA >= 5) idealAngle = currentAngle < -0.8f ? Mathf.PI : Mathf.PI/2f;
+                                if (stericNumberA == 2) idealAngle = Mathf.PI;
+                                else if (stericNumberA == 3) idealAngle = 2.0943952f;
+                                else if (stericNumberA == 4) idealAngle = 1.9111356f;
+                                else if (stericNumberA >= 5) idealAngle = currentAngle < -0.8f ? Mathf.PI : Mathf.PI/2f;
                                 else idealAngle = 1.9111356f;
                                 float angleDiff = Mathf.Acos(currentAngle) - idealAngle;
                                 // Differences under half a degree are ignored so settled angles do
@@ -949,7 +949,7 @@ public class OrbitalManager : MonoBehaviour
 
                         // Only for exactly three neighbours and no lone pair, such as sp2 carbon
                         // or boron: the centre is pulled into the plane of its neighbours.
-                        if (connected[i].Count == 3 && totalRealBondsA == 3)
+                        if (connected[i].Count == 3 && stericNumberA == 3)
                         {
                             int b1 = connected[i][0];
                             int b2 = connected[i][1];
@@ -1080,12 +1080,10 @@ public class OrbitalManager : MonoBehaviour
                 if (connected[i].Count > 0) { centerPosSum += atoms[i].position; centerVelSum += atoms[i].velocity; }
             }
 
-            // bondCount is the number of atoms with at least one bond, not the number of bonds; it
-            // divides the sums into means.
-            if (bondCount > 0)
+            if (bondedAtomCount > 0)
             {
-                Vector3 centerPosition = centerPosSum / bondCount;
-                Vector3 centerVelocity = centerVelSum / bondCount;
+                Vector3 centerPosition = centerPosSum / bondedAtomCount;
+                Vector3 centerVelocity = centerVelSum / bondedAtomCount;
                 Vector3 angularMomentum = Vector3.zero;
                 Matrix4x4 inertiaTensor = Matrix4x4.zero;
                 for (int i = 0; i < atoms.Count; i++)
@@ -1103,7 +1101,7 @@ public class OrbitalManager : MonoBehaviour
                 inertiaTensor[3, 3] = 1.0f;
                 // Angular velocity is ω = I⁻¹ L; it is left at zero for a single atom or a
                 // singular tensor such as a straight chain, where the inverse does not exist.
-                Vector3 rotationalVelocity = bondCount > 1 && Mathf.Abs(inertiaTensor.determinant) > 0.000001f ? inertiaTensor.inverse.MultiplyVector(angularMomentum) : Vector3.zero;
+                Vector3 rotationalVelocity = bondedAtomCount > 1 && Mathf.Abs(inertiaTensor.determinant) > 0.000001f ? inertiaTensor.inverse.MultiplyVector(angularMomentum) : Vector3.zero;
                 for (int i = 0; i < atoms.Count; i++)
                 {
                     if (connected[i].Count > 0)
@@ -1412,7 +1410,7 @@ public class OrbitalManager : MonoBehaviour
     void CheckPotentialBond(int dIdx)
     {
         _potentialPartnerIndex = -1;
-        float maxPerfectScore = -1.0f;
+        float bestAlignment = -1.0f;
         Vector3 worldPos = _modelMatrix.MultiplyPoint3x4(atoms[dIdx].position);
         Vector3 screenPos = _cam.WorldToScreenPoint(worldPos);
         // Ray from the camera through the dragged atom; an atom nearly behind it on screen is a
@@ -1430,7 +1428,7 @@ public class OrbitalManager : MonoBehaviour
                 // Offered only if the pair is not already bonded and both atoms have a free hand.
                 if (!alreadyBonded && GetCurrentBondCount(dIdx) < elements[atoms[dIdx].elementIndex].maxBonds && GetCurrentBondCount(i) < elements[atoms[i].elementIndex].maxBonds)
                 {
-                    if (alignment > maxPerfectScore) { maxPerfectScore = alignment; _potentialPartnerIndex = i; }
+                    if (alignment > bestAlignment) { bestAlignment = alignment; _potentialPartnerIndex = i; }
                 }
             }
         }
